@@ -53,9 +53,15 @@ public sealed class IppPrintServer
         _accessPolicy = accessPolicy;
         _outputDirectory = outputDirectory;
         Directory.CreateDirectory(_outputDirectory);
-        _service = new IppPrintService(IppPrinterAttributes.Default(IppSelfUri.PrinterUri(null)));
+        _service = new IppPrintService(IppPrinterAttributes.Default(IppSelfUri.PrinterUri(null)), new IppJobQueue(HoechsteAbgelegteNummer()));
         LoadUsage();
     }
+
+    /// <summary>Höchste Nummer der abgelegten, nicht abgeholten Aufträge: nach einem Neustart zählt die Warteschlange dahinter weiter.</summary>
+    private int HoechsteAbgelegteNummer() => Directory.EnumerateFiles(_outputDirectory, "auftrag-*")
+        .Select(pfad => PrintSpoolFileName.TryParse(Path.GetFileName(pfad), out int nummer, out _) ? nummer : 0)
+        .DefaultIfEmpty(0)
+        .Max();
 
     public string OutputDirectory => _outputDirectory;
 
