@@ -35,7 +35,7 @@ app.MapGet("/gesundheit", (IPrintSpoolQuelle quelle) => new SpoolerGesundheit(
 
 app.Run();
 
-/// <summary>Antwort zu einem abgelegten Auftrag; 404, wenn unter der Nummer keiner liegt.</summary>
+// Antwort zu einem abgelegten Auftrag; 404, wenn unter der Nummer keiner liegt.
 static IResult Abgelegt(Func<IResult> antwort)
 {
     try
