@@ -6,9 +6,17 @@ namespace Wellavik.PDFTools.Spooler.Tests;
 
 public sealed class IppPrintTests
 {
-    private static readonly byte[] Pdf = "%PDF-1.4\n%%EOF\n"u8.ToArray();
+    // Kleinstes PDF mit einer Seite, das PDFium liest.
+    internal static readonly byte[] Pdf = """
+        %PDF-1.4
+        1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj
+        2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj
+        3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 99 99]>>endobj
+        trailer<</Root 1 0 R>>
+        %%EOF
+        """u8.ToArray();
 
-    private static IppMessage Request(IppOperation operation, params IppAttribute[] extra)
+    internal static IppMessage Request(IppOperation operation, params IppAttribute[] extra)
     {
         IppMessage request = new() { Operation = operation, RequestId = 7, Data = Pdf };
         IppAttributeGroup group = request.AddGroup(IppDelimiterTag.OperationAttributes);

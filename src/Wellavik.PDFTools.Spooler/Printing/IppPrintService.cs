@@ -47,9 +47,6 @@ public sealed class IppJobQueue(int letzteNummer = 0)
     {
         IppJob job = new(Interlocked.Increment(ref _letzte), jobName, remoteAddress, requestingUserName);
         _jobs[job.JobId] = job;
-
-        // Dokumente liegen im Speicher: nur die letzten 100 bleiben.
-        _jobs.TryRemove(job.JobId - 100, out _);
         return job;
     }
 
