@@ -10,7 +10,7 @@ public enum IppOperation { PrintJob = 2, ValidateJob = 4, CreateJob = 5, SendDoc
 public enum IppStatus
 {
     SuccessfulOk = 0, ClientErrorBadRequest = 0x400, ClientErrorNotAuthorized = 0x403, ClientErrorNotPossible = 0x404, ClientErrorNotFound = 0x406,
-    ClientErrorRequestEntityTooLarge = 0x409, ClientErrorDocumentFormatNotSupported = 0x40A, ServerErrorOperationNotSupported = 0x501,
+    ClientErrorRequestEntityTooLarge = 0x408, ClientErrorDocumentFormatNotSupported = 0x40A, ServerErrorOperationNotSupported = 0x501,
 }
 
 /// <summary>Gruppenmarken (RFC 8010).</summary>
