@@ -58,10 +58,8 @@ public sealed class IppPrintServer
     }
 
     /// <summary>Höchste Nummer der abgelegten, nicht abgeholten Aufträge: nach einem Neustart zählt die Warteschlange dahinter weiter.</summary>
-    private int HoechsteAbgelegteNummer() => Directory.EnumerateFiles(_outputDirectory, "auftrag-*")
-        .Select(pfad => PrintSpoolFileName.TryParse(Path.GetFileName(pfad), out int nummer, out _) ? nummer : 0)
-        .DefaultIfEmpty(0)
-        .Max();
+    private int HoechsteAbgelegteNummer() =>
+        OrdnerSpoolQuelle.Dateien(_outputDirectory).Select(datei => datei.JobId).DefaultIfEmpty(0).Max();
 
     public string OutputDirectory => _outputDirectory;
 

@@ -16,16 +16,10 @@ public sealed class OrdnerSpoolQuelle(string ordner) : IPrintSpoolQuelle
     public IReadOnlyList<PrintSpoolEntry> Auflisten()
     {
         List<PrintSpoolEntry> eintraege = [];
-        foreach (string pfad in Directory.EnumerateFiles(ordner, "auftrag-*"))
+        foreach ((string pfad, int jobId, string absender) in Dateien(ordner))
         {
-            string name = Path.GetFileName(pfad);
-            if (!PrintSpoolFileName.TryParse(name, out int jobId, out string absender))
-            {
-                continue;
-            }
-
             string? herkunft = null, nutzer = null;
-            string begleitdatei = Path.Combine(ordner, PrintSpoolOrigin.SidecarFileName(name));
+            string begleitdatei = PrintSpoolOrigin.SidecarFileName(pfad);
             if (File.Exists(begleitdatei))
             {
                 PrintSpoolOrigin.Parse(File.ReadAllText(begleitdatei), out herkunft, out nutzer);
@@ -46,12 +40,8 @@ public sealed class OrdnerSpoolQuelle(string ordner) : IPrintSpoolQuelle
     /// <inheritdoc/>
     public bool Loeschen(int jobId)
     {
-        string pfad;
-        try
-        {
-            pfad = Pfad(jobId);
-        }
-        catch (FileNotFoundException)
+        string? pfad = Dateien(ordner).FirstOrDefault(datei => datei.JobId == jobId).Pfad;
+        if (pfad is null)
         {
             return false;
         }
@@ -69,9 +59,17 @@ public sealed class OrdnerSpoolQuelle(string ordner) : IPrintSpoolQuelle
         return png.ToArray();
     }
 
+    /// <summary>Die Auftragsdateien des Ordners mit Nummer und Absender.</summary>
+    internal static IEnumerable<(string Pfad, int JobId, string Absender)> Dateien(string ordner) =>
+        from pfad in Directory.EnumerateFiles(ordner, "auftrag-*")
+        let gelesen = PrintSpoolFileName.TryParse(Path.GetFileName(pfad), out int jobId, out string absender)
+            ? (pfad, jobId, absender)
+            : default
+        where gelesen.pfad is not null
+        select gelesen;
+
     /// <summary>Pfad der Auftragsdatei zur Nummer; <see cref="FileNotFoundException"/>, wenn keine abgelegt ist.</summary>
     private string Pfad(int jobId) =>
-        Directory.EnumerateFiles(ordner, "auftrag-*").FirstOrDefault(pfad =>
-            PrintSpoolFileName.TryParse(Path.GetFileName(pfad), out int nummer, out _) && nummer == jobId)
+        Dateien(ordner).FirstOrDefault(datei => datei.JobId == jobId).Pfad
         ?? throw new FileNotFoundException($"Kein Auftrag {jobId} abgelegt.");
 }
