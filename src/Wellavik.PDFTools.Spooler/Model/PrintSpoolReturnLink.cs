@@ -30,7 +30,7 @@ public static class PrintSpoolReturnLink
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(url);
 
-        Wellavik.PDFTools.Barcodes.QrModuleMatrix matrix = QrCodeEncoder.Encode(url);
+        QrModuleMatrix matrix = QrCodeEncoder.Encode(url);
         BarcodeSymbol symbol = BarcodeSymbol.FromQr(matrix);
         BarcodeRenderOptions options = new()
         {

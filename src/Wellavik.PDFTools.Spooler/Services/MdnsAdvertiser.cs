@@ -377,7 +377,7 @@ public sealed class MdnsAdvertiser : BackgroundService
             .FirstOrDefault();
     }
 
-    private static bool IstSelbstvergeben(System.Net.IPAddress address)
+    private static bool IstSelbstvergeben(IPAddress address)
     {
         var bytes = address.GetAddressBytes();
         return bytes.Length == 4 && bytes[0] == 169 && bytes[1] == 254;
