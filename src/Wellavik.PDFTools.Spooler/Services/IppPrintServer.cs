@@ -104,10 +104,10 @@ public sealed class IppPrintServer
         if (request.Operation is IppOperation.PrintJob or IppOperation.SendDocument
             && _accessPolicy is { } policy)
         {
-            IppAccessPolicy.Decision? denied = Pruefe(policy, remoteIp, request.Data.Length);
-            if (denied is { Allowed: false })
+            IppAccessPolicy.Decision decision = Pruefe(policy, remoteIp, request.Data.Length);
+            if (!decision.Allowed)
             {
-                return IppWriter.Write(DeniedResponse(request, denied));
+                return IppWriter.Write(DeniedResponse(request, decision));
             }
         }
 
@@ -197,7 +197,7 @@ public sealed class IppPrintServer
             {
                 foreach ((string key, List<IppAccessPolicy.UsageRecord> history) in loaded)
                 {
-                    _usage[key] = history.ToList();
+                    _usage[key] = history;
                 }
             }
         }
