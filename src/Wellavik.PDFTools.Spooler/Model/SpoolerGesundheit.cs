@@ -42,15 +42,15 @@ public sealed record SpoolerGesundheit(
     /// </summary>
     public static string AngezeigteFassung(string? informational, string? datei, string? bindung)
     {
-        string? selbstgehalten = Gehaltvoll(informational);
-        if (selbstgehalten is not null)
+        string? informationsfassung = Gehaltvoll(informational);
+        if (informationsfassung is not null)
         {
             // Build-Metadaten hinter „+" abschneiden.
-            int plusBeginn = selbstgehalten.IndexOf('+');
+            int plusBeginn = informationsfassung.IndexOf('+');
 
             return plusBeginn < 0
-                ? selbstgehalten
-                : selbstgehalten[..plusBeginn];
+                ? informationsfassung
+                : informationsfassung[..plusBeginn];
         }
 
         return Gehaltvoll(datei) ?? Gehaltvoll(bindung) ?? "0.0.0";
