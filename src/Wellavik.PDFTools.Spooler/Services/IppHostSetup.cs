@@ -50,7 +50,7 @@ public static class IppHostSetup
         builder.WebHost.ConfigureKestrel(options => options.ListenAnyIP(port, listenOptions => listenOptions.UseHttps(certificate)));
     }
 
-    /// <summary>Hängt die IPP-Endpunkte an die Kleinstapplikation.</summary>
+    /// <summary>Hängt die IPP-Endpunkte an die <see cref="WebApplication"/>.</summary>
     public static void MapIppEndpoints(WebApplication app)
     {
         ArgumentNullException.ThrowIfNull(app);
