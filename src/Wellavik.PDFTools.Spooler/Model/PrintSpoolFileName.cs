@@ -49,8 +49,8 @@ public static class PrintSpoolFileName
             return false;
         }
 
-        string nachName = inhalt[(trennstrich + 1)..];
-        absender = nachName.Length == 0 ? "Unbekannt" : nachName;
+        string nachTrennstrich = inhalt[(trennstrich + 1)..];
+        absender = nachTrennstrich.Length == 0 ? "Unbekannt" : nachTrennstrich;
 
         return true;
     }
